@@ -1,0 +1,10 @@
+namespace audit_logs
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class AuditLogsPlaceholder
+    {
+
+    }
+}
