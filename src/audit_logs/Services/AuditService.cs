@@ -18,6 +18,7 @@ using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Newtonsoft.Json;
+using JsonConvert = Newtonsoft.Json.JsonConvert;
 using Serilog;
 using audit_logs.Models;
 using audit_logs.Models.DTO;
