@@ -73,5 +73,13 @@ namespace audit_logs.Tests
             Assert.Equal("bool", change.ValueType);
             Assert.Empty(_comparer.GetDifferences("[1,2]", null));
         }
+
+        [Fact]
+        public void ConvertObjectToJson_PassesJsonTextThroughAndLeavesSpecialCharactersUnescaped()
+        {
+            Assert.Equal("{\"a\":1}", JsonConverter.ConvertObjectToJson("{\"a\":1}"));
+            Assert.Equal("\"plain <text>\"", JsonConverter.ConvertObjectToJson("plain <text>"));
+            Assert.Contains("\"Name\": \"Åse & Øystein\"", JsonConverter.ConvertObjectToJson(new { Name = "Åse & Øystein" }));
+        }
     }
 }

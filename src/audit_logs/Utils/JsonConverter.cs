@@ -24,7 +24,7 @@ namespace audit_logs.Utils
                 };
 
                 // Serialize the object
-                var jsonString = JsonSerializer.Serialize(obj);
+                var jsonString = JsonSerializer.Serialize(obj, options);
 
                 return jsonString;
             }
