@@ -43,9 +43,6 @@ namespace audit_logs.Tests
 
         private static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N");
 
-        private Task<long> CountAsync(IAuditService service, string userId) =>
-            service.AuditLogRepository.CountDocumentsAsync(Builders<AuditRecord>.Filter.Eq(r => r.UserId, userId));
-
         [Fact]
         public async Task AddAuditServices_BindsTheSettingsAndRegistersServicesThatReachTheDatabase()
         {
@@ -78,26 +75,27 @@ namespace audit_logs.Tests
         public async Task RecordAuditAsync_DropsAnEntryWithABlankField()
         {
             var service = _standIn.AuditService();
-            var userId = Unique("blank");
+            var reason = Unique("blank");
             Action<AuditRecord>[] blanks =
             {
                 r => r.EntityType = " ",
                 r => r.RecordId = "",
-                r => r.ActionType = null,
+                r => r.UserId = null,
+                r => r.ActionType = "\t",
                 r => r.Changes = null,
-                r => r.UserIpAddress = "\t",
+                r => r.UserIpAddress = " ",
             };
 
             await service.RecordAuditAsync(null);
             foreach (var blank in blanks)
             {
-                var entry = MongoStandIn.Entry(userId, DateTime.UtcNow);
+                var entry = MongoStandIn.Entry("user", DateTime.UtcNow);
+                entry.Reason = reason;
                 blank(entry);
                 await service.RecordAuditAsync(entry);
             }
-            await service.RecordAuditAsync(MongoStandIn.Entry(" ", DateTime.UtcNow));
 
-            Assert.Equal(0, await CountAsync(service, userId));
+            Assert.Equal(0, await service.AuditLogRepository.CountDocumentsAsync(Builders<AuditRecord>.Filter.Eq(r => r.Reason, reason)));
         }
 
         [Fact]
@@ -130,7 +128,7 @@ namespace audit_logs.Tests
             await service.CreateAuditLogAsync(user, after, null, "r");
 
             var page = await service.GetAuditLogsBySpecificFilterAsync(new SpecificAuditLogFilterDto { userId = userId, recordId = before.Id });
-            Assert.Equal(new[] { "create", "update", "delete" }, page.Records.Select(r => r.ActionType).OrderBy(a => a == "delete" ? 2 : a == "update" ? 1 : 0));
+            Assert.Equal(new[] { "create", "delete", "update" }, page.Records.Select(r => r.ActionType).OrderBy(a => a));
             Assert.All(page.Records, r => Assert.Equal("Note", r.EntityType));
             var created = page.Records.Single(r => r.ActionType == "create");
             Assert.Equal(new[] { "Id", "Text" }, created.Changes.Select(c => c.Field).OrderBy(f => f));
