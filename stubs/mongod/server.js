@@ -62,10 +62,16 @@ function idKey(id)
     return EJSON.stringify({ id: promote(id) }, { relaxed: true });
 }
 
+/** Each stored document's query view, mapped back to the stored document. */
+function viewsOf(docs)
+{
+    return new Map(docs.map(doc => [promote(doc), doc]));
+}
+
 /** The stored documents that match filter, in sort order, after skip and limit. */
 function select(docs, filter, sort, skip, limit)
 {
-    const views = new Map(docs.map(doc => [promote(doc), doc]));
+    const views = viewsOf(docs);
     let cursor = mingo.find([...views.keys()], promote(filter || {}));
     if (sort && Object.keys(sort).length > 0) cursor = cursor.sort(promote(sort));
     if (skip) cursor = cursor.skip(skip);
@@ -118,15 +124,16 @@ function insert(dbName, command)
     return writeErrors.length > 0 ? { n, writeErrors, ok: 1 } : { n, ok: 1 };
 }
 
-function isOperatorUpdate(update)
+/** Whether value is a document with an operator key, such as an update's $set or a query's $gt. */
+function hasOperator(value)
 {
-    return Object.keys(update).some(key => key.startsWith('$'));
+    return Boolean(value) && typeof value === 'object' && Object.keys(value).some(key => key.startsWith('$'));
 }
 
 /** Applies an update or replacement u to doc in docs, or to a new document on upsert. */
 function applyUpdate(docs, doc, u)
 {
-    if (isOperatorUpdate(u))
+    if (hasOperator(u))
     {
         return mingo.update(doc, u).length > 0;
     }
@@ -141,19 +148,18 @@ function applyUpdate(docs, doc, u)
 function upsert(docs, q, u)
 {
     const doc = {};
-    if (isOperatorUpdate(u))
+    if (hasOperator(u))
     {
         for (const [key, value] of Object.entries(q))
         {
-            const operator = value && typeof value === 'object' && Object.keys(value).some(k => k.startsWith('$'));
-            if (!key.startsWith('$') && !operator) doc[key] = value;
+            if (!key.startsWith('$') && !hasOperator(value)) doc[key] = value;
         }
         mingo.update(doc, u);
     }
     else
     {
         Object.assign(doc, u);
-        if (doc._id === undefined && q._id !== undefined && !(q._id && Object.keys(q._id).some(k => k.startsWith('$')))) doc._id = q._id;
+        if (doc._id === undefined && q._id !== undefined && !hasOperator(q._id)) doc._id = q._id;
     }
     const stored = { _id: doc._id === undefined ? new ObjectId() : doc._id, ...doc };
     docs.push(stored);
@@ -233,7 +239,7 @@ function runCommand(dbName, command, connectionId)
         case 'aggregate':
         {
             const docs = collection(dbName, command.aggregate);
-            const views = new Map(docs.map(doc => [promote(doc), doc]));
+            const views = viewsOf(docs);
             const results = mingo.aggregate([...views.keys()], promote(command.pipeline || []));
             return cursorReply(ns, results.map(result => views.get(result) || result));
         }
