@@ -147,6 +147,20 @@ namespace audit_logs.Tests
         }
 
         [Fact]
+        public async Task CreateAuditLogAsync_StoresObjectsWithAnotherIdTypeOrNoId()
+        {
+            var service = _standIn.AuditService();
+            var user = User(new Claim(ClaimTypes.Name, Unique("ids")));
+            var guid = Guid.NewGuid();
+
+            await service.CreateAuditLogAsync(user, null, new { Id = guid, Size = 1 }, "");
+            await service.CreateAuditLogAsync(user, new { Size = 1 }, null, "");
+
+            var page = await service.GetAuditLogsBySpecificFilterAsync(new SpecificAuditLogFilterDto { userId = user.Identity.Name });
+            Assert.Equivalent(new[] { "Not specified", guid.ToString() }, page.Records.Select(r => r.RecordId), strict: true);
+        }
+
+        [Fact]
         public async Task CreateAuditLogAsync_LogsCallerSuppliedData()
         {
             var service = _standIn.AuditService();

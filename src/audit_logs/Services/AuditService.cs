@@ -186,8 +186,8 @@ namespace audit_logs.Services
             if (dataOriginal != null)
             {
                 auditRecord.EntityType = IsAnonymousType(dataOriginal.GetType()) ? "AnonymousType" : dataOriginal.GetType().Name;
-                // Only an "Id" property of type ObjectId or string gives a RecordId. Any other Id
-                // type, or no Id, leaves it null and the record is later dropped.
+                // An "Id" property of any type gives the RecordId as text. An object without one, or
+                // with a null Id, is recorded as "Not specified" below.
                 PropertyInfo idProperty = dataOriginal.GetType().GetProperty("Id");
                 if (idProperty != null && idProperty.PropertyType == typeof(ObjectId))
                 {
@@ -195,7 +195,7 @@ namespace audit_logs.Services
                     var id1 = (ObjectId)idProperty.GetValue(dataOriginal);
                     auditRecord.RecordId = id1.ToString();
                 }
-                else if (idProperty != null && idProperty.PropertyType == typeof(string))
+                else if (idProperty != null)
                 {
                     auditRecord.RecordId = idProperty.GetValue(dataOriginal)?.ToString();
                 }
@@ -210,11 +210,13 @@ namespace audit_logs.Services
                     var id2 = (ObjectId)idProperty.GetValue(dataModified);
                     auditRecord.RecordId = id2.ToString();
                 }
-                else if (idProperty != null && idProperty.PropertyType == typeof(string))
+                else if (idProperty != null)
                 {
                     auditRecord.RecordId = idProperty.GetValue(dataModified)?.ToString();
                 }
             }
+
+            auditRecord.RecordId ??= "Not specified";
 
             // Local server time, not UTC. Date filters compare against this stored value.
             auditRecord.ActionTime = DateTime.Now;
