@@ -175,9 +175,7 @@ namespace audit_logs.Services
 
             // Fields stay null until set below. Any that stay null or blank make RecordAuditAsync
             // drop the record.
-            AuditRecord auditRecord = new AuditRecord
-            {
-            };
+            AuditRecord auditRecord = new AuditRecord();
 
             JsonComparer comparer = new JsonComparer();
 
@@ -191,9 +189,7 @@ namespace audit_logs.Services
                 PropertyInfo idProperty = dataOriginal.GetType().GetProperty("Id");
                 if (idProperty != null && idProperty.PropertyType == typeof(ObjectId))
                 {
-
-                    var id1 = (ObjectId)idProperty.GetValue(dataOriginal);
-                    auditRecord.RecordId = id1.ToString();
+                    auditRecord.RecordId = ((ObjectId)idProperty.GetValue(dataOriginal)).ToString();
                 }
                 else if (idProperty != null)
                 {
@@ -206,9 +202,7 @@ namespace audit_logs.Services
                 PropertyInfo idProperty = dataModified.GetType().GetProperty("Id");
                 if (idProperty != null && idProperty.PropertyType == typeof(ObjectId))
                 {
-
-                    var id2 = (ObjectId)idProperty.GetValue(dataModified);
-                    auditRecord.RecordId = id2.ToString();
+                    auditRecord.RecordId = ((ObjectId)idProperty.GetValue(dataModified)).ToString();
                 }
                 else if (idProperty != null)
                 {
