@@ -135,8 +135,7 @@ public abstract class MongoRepository<T> : IMongoRepository<T>
         try
         {
             var filter = Builders<T>.Filter.Eq("_id", id);
-            var res = await Collection.FindOneAndDeleteAsync(filter);
-            return res;
+            return await Collection.FindOneAndDeleteAsync(filter);
         }
         catch (Exception ex)
         {
@@ -155,8 +154,7 @@ public abstract class MongoRepository<T> : IMongoRepository<T>
         try
         {
             var filter = Builders<T>.Filter.Eq("_id", id);
-            var res = await Collection.FindOneAndDeleteAsync(filter);
-            return res;
+            return await Collection.FindOneAndDeleteAsync(filter);
         }
         catch (Exception ex)
         {
@@ -199,8 +197,7 @@ public abstract class MongoRepository<T> : IMongoRepository<T>
 
         try
         {
-            var result = await Collection.Find(filter).Skip((pageNumber - 1) * pageSize).Sort(sort).Limit(pageSize).ToListAsync();
-            return result;
+            return await Collection.Find(filter).Skip((pageNumber - 1) * pageSize).Sort(sort).Limit(pageSize).ToListAsync();
         }
         catch (Exception ex)
         {
@@ -217,7 +214,6 @@ public abstract class MongoRepository<T> : IMongoRepository<T>
         }
 
         // Unlike the other methods, errors here are not caught.
-        var count = await Collection.CountDocumentsAsync(filter);
-        return count;
+        return await Collection.CountDocumentsAsync(filter);
     }
 }

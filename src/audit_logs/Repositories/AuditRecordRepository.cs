@@ -79,9 +79,7 @@ namespace audit_logs.Repositories
             // Id only match if that string is the same hex text.
             var filter = Builders<AuditRecord>.Filter.Eq(ar => ar.RecordId, originId.ToString());
 
-            var result = await Collection.Find(filter).ToListAsync();
-
-            return result;
+            return await Collection.Find(filter).ToListAsync();
         }
 
         /// <summary>
@@ -94,9 +92,7 @@ namespace audit_logs.Repositories
             // Looks up the audit entry's own Id, not the audited record's id.
             var filter = Builders<AuditRecord>.Filter.Eq(ar => ar.Id, id);
 
-            var result = await Collection.Find(filter).FirstOrDefaultAsync();
-
-            return result;
+            return await Collection.Find(filter).FirstOrDefaultAsync();
         }
         #endregion
 
@@ -108,8 +104,7 @@ namespace audit_logs.Repositories
         public async Task<List<AuditRecord>> GetAllAuditRecordsAsync()
         {
             // Loads the whole collection into memory with no paging.
-            var result = await Collection.Find(Builders<AuditRecord>.Filter.Empty).ToListAsync();
-            return result;
+            return await Collection.Find(Builders<AuditRecord>.Filter.Empty).ToListAsync();
         }
         #endregion
     }
