@@ -123,8 +123,7 @@ public class AuditRecord
                 case BsonType.Double:
                     return bsonValue.AsDouble;
                 case BsonType.ObjectId:
-                    ObjectId objId = bsonValue.AsObjectId;
-                    return objId.ToString();
+                    return bsonValue.AsObjectId.ToString();
                 case BsonType.Array:
                     // Handle BSON array conversion
                     BsonArray bsonArray = bsonValue.AsBsonArray;

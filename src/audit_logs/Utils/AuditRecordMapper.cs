@@ -15,8 +15,7 @@ namespace audit_logs.Utils
         /// </summary>
         public static AuditRecordDto ToDto(this AuditRecord record)
         {
-
-            var res = new AuditRecordDto()
+            return new AuditRecordDto()
             {
                 Id = record.Id.ToString(),
                 EntityType = record.EntityType,
@@ -35,8 +34,6 @@ namespace audit_logs.Utils
                 }).ToList()
                  ?? new List<ChangeDto>()
             };
-
-            return res;
         }
     }
 }

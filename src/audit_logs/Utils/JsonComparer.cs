@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using static MongoDB.Driver.WriteConcern;
 
 namespace audit_logs.Utils
 {
@@ -43,8 +42,7 @@ namespace audit_logs.Utils
         {
             try
             {
-                var parsedToken = JToken.Parse(json);
-                return parsedToken as JObject;
+                return JToken.Parse(json) as JObject;
             }
             catch
             {

@@ -24,9 +24,7 @@ namespace audit_logs.Utils
                 };
 
                 // Serialize the object
-                var jsonString = JsonSerializer.Serialize(obj, options);
-
-                return jsonString;
+                return JsonSerializer.Serialize(obj, options);
             }
             catch (Exception ex)
             {

@@ -40,8 +40,7 @@ namespace audit_logs.Utils
                 throw new Exception("DataBase connection string and name is requiered");
 
             _mongoClient = new MongoClient(mongoDbConnectionString);
-            var db = _mongoClient.GetDatabase(mongoDbName);
-            return db;
+            return _mongoClient.GetDatabase(mongoDbName);
         }
 
         /// <summary>
