@@ -187,11 +187,7 @@ namespace audit_logs.Services
                 // An "Id" property of any type gives the RecordId as text. An object without one, or
                 // with a null Id, is recorded as "Not specified" below.
                 PropertyInfo idProperty = dataOriginal.GetType().GetProperty("Id");
-                if (idProperty != null && idProperty.PropertyType == typeof(ObjectId))
-                {
-                    auditRecord.RecordId = ((ObjectId)idProperty.GetValue(dataOriginal)).ToString();
-                }
-                else if (idProperty != null)
+                if (idProperty != null)
                 {
                     auditRecord.RecordId = idProperty.GetValue(dataOriginal)?.ToString();
                 }
@@ -200,11 +196,7 @@ namespace audit_logs.Services
             {
                 auditRecord.EntityType = IsAnonymousType(dataModified.GetType()) ? "AnonymousType" : dataModified.GetType().Name;
                 PropertyInfo idProperty = dataModified.GetType().GetProperty("Id");
-                if (idProperty != null && idProperty.PropertyType == typeof(ObjectId))
-                {
-                    auditRecord.RecordId = ((ObjectId)idProperty.GetValue(dataModified)).ToString();
-                }
-                else if (idProperty != null)
+                if (idProperty != null)
                 {
                     auditRecord.RecordId = idProperty.GetValue(dataModified)?.ToString();
                 }
